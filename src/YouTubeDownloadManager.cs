@@ -16,14 +16,13 @@ namespace YTDDownloader
 {
     public class YouTubeDownloadManager
     {
-        private readonly string _ytDlpPath;
+        private string _ytDlpPath => Info.YTDLP;
 
         public event EventHandler<DownloadStatusEventArgs> StatusChanged;
         private readonly Dictionary<string, Process> _activeDownloads = new Dictionary<string, Process>();
 
         public YouTubeDownloadManager()
         {
-            this._ytDlpPath = Info.YTDLP;
         }
 
         private async Task CopyFfmpegFromResources()
@@ -517,7 +516,7 @@ namespace YTDDownloader
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
 
-                await Task.Run(() => process.WaitForExit(60000)); // 60 second timeout
+                await Task.Run(() => { if (process.WaitForExit(60000)) process.WaitForExit(); }); // 60 second timeout, then the rest of the output
 
                 if (process.ExitCode != 0)
                 {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace YTDDownloader
+{
+    public partial class App : Application
+    {
+    }
+}
