@@ -50,7 +50,12 @@ namespace YTDDownloader
             try
             {
                 OnStatusChanged("Downloading FFmpeg...", 0, true);
-
+                string tempFile = Path.Combine(AppPaths.TempPath, Guid.NewGuid().ToString());
+                using (var webClient = new MyWebClient())
+                {
+                    await webClient.DownloadFileTaskAsync(new Uri(Info.FFmpegURL), tempFile);
+                }
+                File.Copy(tempFile, Info.FFmpegPath, true);
             }
             catch (Exception ex)
             {

@@ -13,7 +13,10 @@ namespace YTDDownloader
         // The yt-dlp update feed: a text "name|url|size".
         public static string YTDLPXML { get; private set; } = "https://app-homepage.example/yt-dlp.txt";
 
-        // Reads the optional info.json beside the program, which may set YTDLP, FFmpegPath and YTDLPXML.
+        // The address of ffmpeg.exe, downloaded at start when FFmpegPath is missing.
+        public static string FFmpegURL { get; private set; } = "https://app-homepage.example/ffmpeg.exe";
+
+        // Reads the optional info.json beside the program, which may set YTDLP, FFmpegPath, YTDLPXML and FFmpegURL.
         public static async Task LoadSettings()
         {
             var file = Path.Combine(AppContext.BaseDirectory, "info.json");
@@ -24,6 +27,7 @@ namespace YTDDownloader
             YTDLP = json["YTDLP"]?.ToString() ?? YTDLP;
             FFmpegPath = json["FFmpegPath"]?.ToString() ?? FFmpegPath;
             YTDLPXML = json["YTDLPXML"]?.ToString() ?? YTDLPXML;
+            FFmpegURL = json["FFmpegURL"]?.ToString() ?? FFmpegURL;
         }
 
         // Stand-in for the usage-statistics call: no statistics service is rebuilt, so it does nothing.

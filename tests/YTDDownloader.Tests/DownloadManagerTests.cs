@@ -41,10 +41,26 @@ namespace YTDDownloader.Tests
             File.WriteAllText(Path.Combine(library, "library.json"), new JObject { ["videos"] = videos, ["playlists"] = playlists }.ToString());
             Environment.SetEnvironmentVariable("YTDLP_STUB_LIBRARY", library);
 
-            await TestSetup.UseInfo(new JObject { ["YTDLP"] = TestSetup.StandIn, ["FFmpegPath"] = Path.Combine(library, "ffmpeg") });
+            // The ffmpeg that the start downloads, a file of the test's own.
+            File.WriteAllBytes(Path.Combine(library, "ffmpeg-build"), FFmpegBytes);
+            await TestSetup.UseInfo(new JObject
+            {
+                ["YTDLP"] = TestSetup.StandIn, ["FFmpegPath"] = Path.Combine(library, "ffmpeg"),
+                ["FFmpegURL"] = new Uri(Path.Combine(library, "ffmpeg-build")).AbsoluteUri
+            });
             var manager = new YouTubeDownloadManager();
             await manager.InitializeAsync();
             return manager;
+        }
+
+        private static readonly byte[] FFmpegBytes = { 0x4D, 0x5A, 1, 2, 3, 4, 5 };
+
+        [Fact]
+        public async Task Initialize_WithoutFFmpeg_DownloadsItFromFFmpegURL()
+        {
+            await ManagerWithLibrary();
+
+            Assert.Equal(FFmpegBytes, File.ReadAllBytes(Info.FFmpegPath));
         }
 
         [Fact]
@@ -121,7 +137,8 @@ namespace YTDDownloader.Tests
             {
                 ["YTDLP"] = Path.Combine(folder, "yt-dlp"),
                 ["FFmpegPath"] = Path.Combine(folder, "ffmpeg"),
-                ["YTDLPXML"] = new Uri(Path.Combine(folder, "feed.txt")).AbsoluteUri
+                ["YTDLPXML"] = new Uri(Path.Combine(folder, "feed.txt")).AbsoluteUri,
+                ["FFmpegURL"] = new Uri(Path.Combine(folder, "ffmpeg.exe")).AbsoluteUri
             });
 
             var error = await Assert.ThrowsAsync<Exception>(() => new YouTubeDownloadManager().InitializeAsync());

@@ -14,12 +14,14 @@ namespace YTDDownloader.Tests
             {
                 ["YTDLP"] = "/opt/tools/yt-dlp",
                 ["FFmpegPath"] = "/opt/tools/ffmpeg",
-                ["YTDLPXML"] = "http://localhost:8080/feed.txt"
+                ["YTDLPXML"] = "http://localhost:8080/feed.txt",
+                ["FFmpegURL"] = "http://localhost:8080/ffmpeg.exe"
             });
 
             Assert.Equal("/opt/tools/yt-dlp", Info.YTDLP);
             Assert.Equal("/opt/tools/ffmpeg", Info.FFmpegPath);
             Assert.Equal("http://localhost:8080/feed.txt", Info.YTDLPXML);
+            Assert.Equal("http://localhost:8080/ffmpeg.exe", Info.FFmpegURL);
         }
 
         [Fact]
