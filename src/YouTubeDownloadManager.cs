@@ -348,7 +348,16 @@ namespace YTDDownloader
 
 
                             outputPath = GetNextFileName(outputPath);
-                            File.Copy(targetFilepath, outputPath, true);
+                            try
+                            {
+                                File.Copy(targetFilepath, outputPath, true);
+                            }
+                            catch
+                            {
+                                item.Status = DownloadStatus.Failed;
+                                tcs.TrySetResult(false);
+                                return;
+                            }
                             item.OutputPath = outputPath;
                             try { File.Delete(targetFilepath); } catch (Exception ex) { }
                         }
