@@ -315,9 +315,9 @@ namespace YTDDownloader
             if (point.Y <= borderSize && point.X >= bounds.Width - borderSize)
                 return 0x0E; // HTTOPRIGHT
             if (point.Y >= bounds.Height - borderSize && point.X >= bounds.Width - borderSize)
-                return 0x10; // HTBOTTOMRIGHT
+                return 0x11; // HTBOTTOMRIGHT
             if (point.Y >= bounds.Height - borderSize && point.X <= borderSize)
-                return 0x11; // HTBOTTOMLEFT
+                return 0x10; // HTBOTTOMLEFT
 
             // Border areas
             if (point.Y <= borderSize)
@@ -347,11 +347,11 @@ namespace YTDDownloader
                     cursor = LoadCursor(IntPtr.Zero, 32645); // IDC_SIZENS
                     break;
                 case 0x0D: // HTTOPLEFT
-                case 0x10: // HTBOTTOMRIGHT
+                case 0x11: // HTBOTTOMRIGHT
                     cursor = LoadCursor(IntPtr.Zero, 32642); // IDC_SIZENWSE
                     break;
                 case 0x0E: // HTTOPRIGHT
-                case 0x11: // HTBOTTOMLEFT
+                case 0x10: // HTBOTTOMLEFT
                     cursor = LoadCursor(IntPtr.Zero, 32643); // IDC_SIZENESW
                     break;
             }
