@@ -27,10 +27,9 @@ namespace YTDDownloader
 
         private async Task CopyFfmpegFromResources()
         {
-            var FFmpegPath = Info.FFmpegPath;
             try
             {
-                if (!File.Exists(FFmpegPath))
+                if (!File.Exists(Info.FFmpegPath))
                 {
                     await DownloadFfmpegIfNeeded();
                 }
@@ -125,7 +124,7 @@ namespace YTDDownloader
             bool hasFFmpeg = File.Exists(Info.FFmpegPath);
             string ffmpegPath = hasFFmpeg ? $"--ffmpeg-location \"{Info.FFmpegPath}\"" : "";
 
-            string c = " --verbose --no-mtime --progress --live-from-start --newline --no-playlist --concurrent-fragments 10 --fixup never"+
+            string commonOptions = " --verbose --no-mtime --progress --live-from-start --newline --no-playlist --concurrent-fragments 10 --fixup never"+
                 " --extractor-args \"youtube:formats=missing_pot\" --ppa \"ExtractAudio+ffmpeg:-stats\" ";
 
 
@@ -139,12 +138,12 @@ namespace YTDDownloader
 
                 if (quality == "best")
                 {
-                    response.Command = $"-f \"bv+ba[ext=m4a]/b\" --merge-output-format {outputFormat} {c} {ffmpegPath}";
+                    response.Command = $"-f \"bv+ba[ext=m4a]/b\" --merge-output-format {outputFormat} {commonOptions} {ffmpegPath}";
                 }
                 else
                 {
                     string resolution = quality.Replace("p", "");
-                    response.Command = $"-f \"bv*[height<={resolution}]+ba[ext=m4a]/b[height<={resolution}] / wv*+ba/w\" --merge-output-format {outputFormat} {c} {ffmpegPath}";
+                    response.Command = $"-f \"bv*[height<={resolution}]+ba[ext=m4a]/b[height<={resolution}] / wv*+ba/w\" --merge-output-format {outputFormat} {commonOptions} {ffmpegPath}";
                 }
             }
             else if (isAudioFormat)
@@ -153,11 +152,11 @@ namespace YTDDownloader
 
                 if (quality == "best")
                 {
-                    response.Command = $"-x --audio-format {outputFormat} --audio-quality 320k {c} {ffmpegPath}";
+                    response.Command = $"-x --audio-format {outputFormat} --audio-quality 320k {commonOptions} {ffmpegPath}";
                 }
                 else
                 {
-                    response.Command = $"-x --audio-format {outputFormat} --audio-quality {quality} {c} {ffmpegPath}";
+                    response.Command = $"-x --audio-format {outputFormat} --audio-quality {quality} {commonOptions} {ffmpegPath}";
                 }
             }
 
@@ -585,8 +584,8 @@ namespace YTDDownloader
                 var sizeMatch = Regex.Match(line, sizeRegex);
                 if (sizeMatch.Success)
                 {
-                    var sizeMB = sizeMatch.Groups[1].Value;
-                    item.FileSize = sizeMB + "kB";
+                    var sizeKB = sizeMatch.Groups[1].Value;
+                    item.FileSize = sizeKB + "kB";
                 }
                 if (line.Trim().ToLower().Contains("extractaudio"))
                 {
@@ -774,8 +773,8 @@ namespace YTDDownloader
 
 
 
-                long length1 = 0;
-                long length2 = 0;
+                long currentLength = 0;
+                long expectedLength = 0;
 
                 // Calcular tamanho do arquivo atual
 
@@ -784,17 +783,17 @@ namespace YTDDownloader
                 {
                     if (File.Exists(Info.YTDLP))
                     {
-                        var fileInfo1 = new FileInfo(Info.YTDLP);
-                        length1 = fileInfo1.Length;
+                        var fileInfo = new FileInfo(Info.YTDLP);
+                        currentLength = fileInfo.Length;
                     }
                 }
                 catch (Exception) { }
 
                 // Tamanho esperado do novo arquivo
-                length2 = Convert.ToInt64(parts[2]);
+                expectedLength = Convert.ToInt64(parts[2]);
 
                 // Se tamanhos são diferentes, precisa atualizar
-                if (length1 != length2)
+                if (currentLength != expectedLength)
                 {
                     // Create temporary file path for download
                     string tempFileName = Path.GetTempFileName();
