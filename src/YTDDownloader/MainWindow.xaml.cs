@@ -14,11 +14,9 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using YTDDownloader;
 using Clipboard = System.Windows.Clipboard;
 using ComboBox = System.Windows.Controls.ComboBox;
 using MessageBox = System.Windows.MessageBox;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 
 namespace YTDDownloader
 {
@@ -364,7 +362,7 @@ namespace YTDDownloader
 
         #endregion
 
-        #region Existing Properties and Methods (Updated)
+        #region Properties
 
         public string Url
         {
@@ -1186,7 +1184,7 @@ namespace YTDDownloader
         #endregion
 
         #region Loading Methods
-        // Property changed implementation - single definition
+        // Property changed implementation
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
